@@ -104,6 +104,40 @@ namespace ThreeDConnexion
 
 			return sb.ToString();
 		}
+
+		public override void CF_pluginInit()
+		{
+			try
+			{
+				try
+				{
+					// CreateNew leaves a config.xml that is there as it is.
+					using (System.IO.StreamWriter writer = new System.IO.StreamWriter(new System.IO.FileStream(PluginPath + ConfigurationFile, System.IO.FileMode.CreateNew)))
+						writer.Write(CF_pluginDefaultConfig());
+				}
+				catch (System.IO.IOException)
+				{
+				}
+				this.pluginConfig = new ConfigReader(PluginPath + ConfigurationFile);
+				this.pluginLang = new LanguageReader(PluginPathLanguages + this.pluginConfig.ReadField("/APPCONFIG/APPLANG") + ".xml");
+				CF_params.pluginSkinPath = PluginPathSkins + this.pluginConfig.ReadField("/APPCONFIG/SKIN");
+				LoadSettings();
+				CF_localskinsetup();
+
+				this.device = new TDxInput.Device();
+				this.sensor = this.device.Sensor;
+				this.keyboard = this.device.Keyboard;
+				this.sensor.SensorInput += sensor_SensorInput;
+				this.keyboard.KeyDown += keyboard_KeyDown;
+				this.keyboard.KeyUp += keyboard_KeyUp;
+				this.device.DeviceChange += device_DeviceChange;
+				this.device.Connect();
+			}
+			catch (Exception ex)
+			{
+				CFTools.writeError(ex.Message, ex.StackTrace);
+			}
+		}
 		#endregion
 		#region 3DConnexion Initilaization Subs
 		private void SetDeviceText()
@@ -197,7 +231,7 @@ namespace ThreeDConnexion
 									timenode = ConnexionConfig.CreateElement("timefirstactioned");
 									node.AppendChild(timenode);
 								}
-								timenode.InnerText = DateTime.Now.ToLongTimeString();
+								timenode.InnerText = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
 							}
 							else
 							{
@@ -210,11 +244,9 @@ namespace ThreeDConnexion
 									bool useInitialInterval = true;
 									if (interval != null)
 									{
-										// The stamps are stored as long time strings, so they hold
-										// whole seconds only and no date. The sub-second parts of
-										// the intervals are therefore coarse, and a hold across
-										// midnight parses to the wrong day.
-										DateTime oStartTime = DateTime.Parse(firstNode.InnerText);
+										// The stamps are stored in the round-trip format, so they
+										// keep the date and the fractions of a second.
+										DateTime oStartTime = DateTime.Parse(firstNode.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 										System.TimeSpan duration = TimeSpan.FromSeconds(double.Parse(interval.InnerText, CultureInfo.InvariantCulture));
 										if (oStartTime + duration >= DateTime.Now)
 											useInitialInterval = false;
@@ -226,7 +258,7 @@ namespace ThreeDConnexion
 										interval = node.SelectSingleNode("cn:periodicinterval", nm);
 										if (interval != null)
 										{
-											DateTime oStartTime = DateTime.Parse(lastNode.InnerText);
+											DateTime oStartTime = DateTime.Parse(lastNode.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 											System.TimeSpan duration = TimeSpan.FromSeconds(double.Parse(interval.InnerText, CultureInfo.InvariantCulture));
 											if (oStartTime + duration <= DateTime.Now)
 												triggerAction = true;
@@ -244,7 +276,7 @@ namespace ThreeDConnexion
 									timenode = ConnexionConfig.CreateElement("timelastactioned");
 									node.AppendChild(timenode);
 								}
-								timenode.InnerText = DateTime.Now.ToLongTimeString();
+								timenode.InnerText = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
 								string nodestr = "<action ";
 								foreach (XmlAttribute attr in node.Attributes)
 								{
