@@ -85,6 +85,36 @@ public class PluginTests : IDisposable
 		return log.Items.Count == 0 ? "" : log.Items[0].Text;
 	}
 
+	// Runs the steps on the window's thread, one a tick, while the host's dialogs are open; each outside the tick,
+	// so that a dialog that a step opens does not hold the timer.
+	private static void Drive(params Action[] steps)
+	{
+		Queue<Action> queue = new Queue<Action>(steps);
+		System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+		timer.Tick += delegate
+		{
+			if (queue.Count == 0)
+				timer.Dispose();
+			else
+				Application.OpenForms[0].BeginInvoke(queue.Dequeue());
+		};
+		timer.Start();
+	}
+
+	private static Form SetupPage() { return Application.OpenForms.OfType<ThreeDConnexion.Setup>().Single(); }
+
+	private static Button Slot(int slot) { return (Button)SetupPage().Controls["SLOT" + slot]; }
+
+	private static string[] Slots() { return Enumerable.Range(0, 8).Select(slot => Slot(slot).Text.Trim()).ToArray(); }
+
+	// Types the text in the host's keyboard dialog, and closes it with OK or Cancel.
+	private static void Type(string text, bool ok)
+	{
+		Form keyboard = Application.OpenForms["KEYBOARD"];
+		keyboard.Controls.OfType<TextBox>().Single().Text = text;
+		(ok ? keyboard.AcceptButton : keyboard.CancelButton).PerformClick();
+	}
+
 	private static string LogText() { return File.Exists(Log) ? File.ReadAllText(Log) : ""; }
 
 	[Fact]
@@ -276,5 +306,41 @@ public class PluginTests : IDisposable
 		plugin.CF_pluginResume();
 		Assert.Contains("Deadband:  10", LogText());
 		Assert.DoesNotContain("CF_pluginResume", LogText());
+	}
+
+	[Fact]
+	public void SetupShowsTheSlotsOfEachModeAndSavesALogSwitch()
+	{
+		Start();
+		string[] basic = null, advanced = null, toggled = null;
+		Drive(
+			() => basic = Slots(),
+			() => ((CheckBox)SetupPage().Controls["ADVANCED"]).Checked = true,
+			() => advanced = Slots(),
+			() => Slot(4).PerformClick(),
+			() => toggled = Slots(),
+			() => SetupPage().AcceptButton.PerformClick());
+
+		Assert.Equal(DialogResult.OK, plugin.CF_pluginShowSetup());
+		Assert.Equal(new[] { "Display Name   3D Motion", "", "", "", "", "", "", "" }, basic);
+		Assert.Equal(new[] { "Display Name   3D Motion", "", "", "", "Log Events   True", "Log Verbose   False", "", "" }, advanced);
+		Assert.Equal("Log Events   False", toggled[4]);
+		Assert.Equal("False", new ConfigReader(Folder + "config.xml").ReadField("/APPCONFIG/LOGEVENTS"));
+	}
+
+	[Fact]
+	public void DisplayNameIsSavedOnOkAndKeptOnCancel()
+	{
+		Start();
+		Drive(() => Slot(0).PerformClick(), () => Type("Knob", true), () => SetupPage().AcceptButton.PerformClick());
+		Assert.Equal(DialogResult.OK, plugin.CF_pluginShowSetup());
+		Assert.Equal("Knob", plugin.CF_params.displayName);
+
+		string[] shown = null;
+		Drive(() => Slot(0).PerformClick(), () => Type("Dial", false), () => shown = Slots(), () => SetupPage().AcceptButton.PerformClick());
+		Assert.Equal(DialogResult.OK, plugin.CF_pluginShowSetup());
+		Assert.Equal("Display Name   Knob", shown[0]);
+		Assert.Equal("Knob", plugin.CF_params.displayName);
+		Assert.Equal("Knob", new LanguageReader(Folder + "Languages/English.xml").ReadField("/APPLANG/CONNEXION/DISPLAYNAME"));
 	}
 }
