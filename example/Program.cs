@@ -41,7 +41,7 @@ static class Program
 				Host.Location = words.Length > 2 ? words[2] : "";
 				break;
 			case "setup":
-				plugin.Invoke((Action)(() => Console.WriteLine(plugin.CF_pluginShowSetup() + ", display name: " + plugin.CF_params.displayName)));
+				plugin.BeginInvoke((Action)(() => Console.WriteLine(plugin.CF_pluginShowSetup() + ", display name: " + plugin.CF_params.displayName)));
 				break;
 			case "pause":
 				plugin.Invoke((Action)plugin.CF_pluginPause);

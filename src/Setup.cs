@@ -104,10 +104,6 @@ namespace ThreeDConnexion
                         ButtonHandler[button] = null;
                         ButtonText[button] = "";
                         ButtonValue[button++] = "";
-                        // not used (empty)
-                        ButtonHandler[button] = null;
-                        ButtonText[button] = "";
-                        ButtonValue[button++] = "";
 
                     }
                 }

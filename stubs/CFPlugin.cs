@@ -145,6 +145,7 @@ namespace centrafuse.Plugins
 					((ListView)control).Columns.Add("", control.Width - 4);
 				Controls.Add(control);
 			}
+			AutoSize = true;
 		}
 
 		public void CF_updateText(string name, string text)

@@ -267,8 +267,18 @@ public class PluginTests : IDisposable
 		WaitFor(() => Cursor.Position == new Point(200, 150));
 		Assert.Equal(new Point(200, 150), Cursor.Position);
 
+		// KEYBOARD presses the keys in the window that has the focus.
+		TextBox box = new TextBox();
+		List<Keys> pressed = new List<Keys>();
+		box.KeyDown += (sender, e) => pressed.Add(e.KeyCode);
+		plugin.Controls.Add(box);
+		Process.Start("xdotool", "windowfocus --sync " + plugin.Handle).WaitForExit();
+		box.Focus();
+		Pump(300);
 		Driver.Move(0, 0, -60, 0, 0, 0);
-		Assert.True(WaitFor(() => TopRow() == "Injected Keys '{ENTER}'"));
+		WaitFor(() => pressed.Count > 0);
+		Assert.Equal(Keys.Enter, Assert.Single(pressed));
+		Assert.Equal("Injected Keys '{ENTER}'", TopRow());
 
 		// The skin change waits for the window's thread.
 		Driver.Move(0, 0, 0, 0, 0, 0);
@@ -313,6 +323,9 @@ public class PluginTests : IDisposable
 	{
 		Start();
 		string[] basic = null, advanced = null, toggled = null;
+		StringWriter errors = new StringWriter();
+		TextWriter standardError = Console.Error;
+		Console.SetError(errors);
 		Drive(
 			() => basic = Slots(),
 			() => ((CheckBox)SetupPage().Controls["ADVANCED"]).Checked = true,
@@ -322,6 +335,8 @@ public class PluginTests : IDisposable
 			() => SetupPage().AcceptButton.PerformClick());
 
 		Assert.Equal(DialogResult.OK, plugin.CF_pluginShowSetup());
+		Console.SetError(standardError);
+		Assert.DoesNotContain("CF_setupReadSettings", errors.ToString());
 		Assert.Equal(new[] { "Display Name   3D Motion", "", "", "", "", "", "", "" }, basic);
 		Assert.Equal(new[] { "Display Name   3D Motion", "", "", "", "Log Events   True", "Log Verbose   False", "", "" }, advanced);
 		Assert.Equal("Log Events   False", toggled[4]);
