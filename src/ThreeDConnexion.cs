@@ -71,7 +71,7 @@ namespace ThreeDConnexion
 		private System.Collections.Generic.Dictionary<Direction,double> keys = new System.Collections.Generic.Dictionary<Direction,double>();
 		private XmlNode CurrentPage = null;
 		private System.Collections.Generic.List<XmlNode> previousNodes = new System.Collections.Generic.List<XmlNode>();
-		private bool processingInputs = false;
+		private int processingInputs = 0;
 		private System.Collections.Generic.Dictionary<Direction,double> currentValues = new System.Collections.Generic.Dictionary<Direction, double>();
 		
 		// 3DConnexion vars
@@ -151,10 +151,9 @@ namespace ThreeDConnexion
 		private void processInputs(object state)
 		{
 			string locationName = null;
-			if (!processingInputs)
+			if (Interlocked.CompareExchange(ref processingInputs, 1, 0) == 0)
 				try
 				{
-					processingInputs = true;
 					System.Collections.Generic.List<XmlNode> nodesToTrigger = new System.Collections.Generic.List<XmlNode>();
 					try
 					{
@@ -310,7 +309,7 @@ namespace ThreeDConnexion
 				}
 				finally
 				{
-					processingInputs = false;
+					processingInputs = 0;
 				}
 		}
 		/// <summary>
@@ -454,7 +453,12 @@ namespace ThreeDConnexion
 		{
 			try
 			{
-								
+				// The timer thread hands the entry to the window's thread.
+				if (this.InvokeRequired)
+				{
+					this.BeginInvoke(new Action<string>(logText), msg);
+					return;
+				}
 				listviewArray[CF_getListViewID("logView")].Items.Insert(0,new centrafuse.Plugins.CFControls.CFListViewItem(msg,msg));
 				this.Invalidate();
 				WriteLog(msg);
@@ -539,7 +543,14 @@ namespace ThreeDConnexion
 			try
 			{
 				XmlSchemaSet sc = new XmlSchemaSet();
-				sc.Add("urn:3dconnexion-schema", PluginPath + @"\3DConnexion.xsd");
+				try
+				{
+					sc.Add("urn:3dconnexion-schema", PluginPath + @"\3DConnexion.xsd");
+				}
+				catch (System.IO.IOException ex)
+				{
+					WriteLog("   Warning: Matching schema not found.  No validation occurred." + ex.Message);
+				}
 				
 				XmlReaderSettings settings = new XmlReaderSettings();
 				settings.ValidationType = ValidationType.Schema;
@@ -547,9 +558,11 @@ namespace ThreeDConnexion
 				settings.ValidationEventHandler += new ValidationEventHandler(ReportValidationEvents);
 				// The schema warns rather than fails when it is missing, and validation errors are
 				// only logged, so a non-conforming file still loads.
-				XmlReader reader = XmlReader.Create(CF_params.pluginSkinPath + @"\3DConnexion.xml", settings);
-				ConnexionConfig = new XmlDocument();
-				ConnexionConfig.Load(reader);
+				using (XmlReader reader = XmlReader.Create(CF_params.pluginSkinPath + @"\3DConnexion.xml", settings))
+				{
+					ConnexionConfig = new XmlDocument();
+					ConnexionConfig.Load(reader);
+				}
 
 				nm = new XmlNamespaceManager(ConnexionConfig.NameTable);
 				nm.AddNamespace("cn", "urn:3dconnexion-schema");
@@ -586,6 +599,8 @@ namespace ThreeDConnexion
 		}
 		public override void CF_pluginClose()
 		{
+			if (processInputsTimer != null)
+				processInputsTimer.Dispose();
 			base.CF_pluginClose();
 		}
 
