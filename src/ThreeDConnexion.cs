@@ -398,39 +398,39 @@ namespace ThreeDConnexion
 						// Rotation components are angle times axis component. An angle of 20 about
 						// an axis with Z = 0.9 gives 18, which counts as ROLLLEFT with a deadband
 						// of 10.
-						double val = rotation.Angle * rotation.Z;
-						if (val > deadband)
+						double roll = rotation.Angle * rotation.Z;
+						if (roll > deadband)
 						{
-							WriteLog("ROLLLEFT:" + val,1);
-							currentValues[Direction.ROLLLEFT] = val;
+							WriteLog("ROLLLEFT:" + roll,1);
+							currentValues[Direction.ROLLLEFT] = roll;
 						}
-						else if (rotation.Angle * rotation.Z < -deadband)
+						else if (roll < -deadband)
 						{
-							WriteLog("ROLLRIGHT:" + val.ToString(),1);
-							currentValues[Direction.ROLLRIGHT] = -val;
-						}
-
-						double val2 =  rotation.Angle * rotation.X;
-						if (val2 > deadband)
-						{
-							WriteLog("TILTBACK:" + val2,1);
-							currentValues[Direction.TILTBACK] = val2;
-						}else if (val2 < -deadband)
-						{
-							WriteLog("TILTFORWARD:" + val2.ToString(),1);
-							currentValues[Direction.TILTFORWARD] = -val2;
+							WriteLog("ROLLRIGHT:" + roll.ToString(),1);
+							currentValues[Direction.ROLLRIGHT] = -roll;
 						}
 
-						double val3 =  rotation.Angle * rotation.Y;
-						if (val3 > deadband)
+						double tilt =  rotation.Angle * rotation.X;
+						if (tilt > deadband)
 						{
-							WriteLog("SPINLEFT:" + val3.ToString(),1);
-							currentValues[Direction.SPINLEFT] = val3;
+							WriteLog("TILTBACK:" + tilt,1);
+							currentValues[Direction.TILTBACK] = tilt;
+						}else if (tilt < -deadband)
+						{
+							WriteLog("TILTFORWARD:" + tilt.ToString(),1);
+							currentValues[Direction.TILTFORWARD] = -tilt;
 						}
-						else if (val3 < -deadband)
+
+						double spin =  rotation.Angle * rotation.Y;
+						if (spin > deadband)
 						{
-							WriteLog("SPINRIGHT:" + val3.ToString(),1);
-							currentValues[Direction.SPINRIGHT] = -val3;
+							WriteLog("SPINLEFT:" + spin.ToString(),1);
+							currentValues[Direction.SPINLEFT] = spin;
+						}
+						else if (spin < -deadband)
+						{
+							WriteLog("SPINRIGHT:" + spin.ToString(),1);
+							currentValues[Direction.SPINRIGHT] = -spin;
 						}
 					}
 
