@@ -183,8 +183,8 @@ namespace ThreeDConnexion
         }
 
         /// <summary>
-        /// Here value is the new setting, and its text form is stored as it is. It is read back
-        /// into the button at line 85. There is no try/catch, so a null value throws to the caller.
+        /// Here value is the new setting, and its text form is stored as it is. CF_setupReadSettings
+        /// reads it back into the button. There is no try/catch, so a null value throws to the caller.
         /// </summary>
         private void SetLogEvents(ref object value)
         {

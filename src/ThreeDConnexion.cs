@@ -575,8 +575,7 @@ namespace ThreeDConnexion
 				XmlNode node = ConnexionConfig.SelectSingleNode("/cn:connexion/cn:intervalms", nm);
 				if (node != null)
 				{
-					string intervalms = node.InnerText;
-					processInputsTimer.Change(100, int.Parse(intervalms, CultureInfo.InvariantCulture));
+					processInputsTimer.Change(100, int.Parse(node.InnerText, CultureInfo.InvariantCulture));
 				}
 				
 			}
@@ -618,13 +617,12 @@ namespace ThreeDConnexion
 			{
 				Setup dlgSetup = new Setup(this.MainForm, this.pluginConfig, this.pluginLang);
 				
-				result = ((centrafuse.Plugins.CFPlugin)dlgSetup).ShowDialog();
+				result = dlgSetup.ShowDialog();
 				if (result == System.Windows.Forms.DialogResult.OK)
 				{
 					LoadSettings();
 				}
 				dlgSetup.Close();
-				dlgSetup = null;
 			}
 			catch (Exception ex)
 			{
@@ -721,8 +719,7 @@ namespace ThreeDConnexion
 							// CF_changeSkin is marshalled to the UI thread, because this code runs
 							// on the timer thread. When cn:skin is present, cn:nightskin must also
 							// be present and hold True or False.
-							ThreeDConnexion.DelegateChangeSkin DCS = new ThreeDConnexion.DelegateChangeSkin(this.CF_changeSkin);
-							this.Invoke(DCS,skin.InnerText, bool.Parse(nightskin.InnerText));
+							this.Invoke(new DelegateChangeSkin(this.CF_changeSkin), skin.InnerText, bool.Parse(nightskin.InnerText));
 							logText("Changed Skin To '" + skin.InnerText + "' night: '" + nightskin.InnerText + "'");
 						}
 						break;
@@ -768,9 +765,7 @@ namespace ThreeDConnexion
 		{
 			WriteLog("CF_pluginData: " + command + " " + param);
 
-			string returnValue = "";
-
-			return returnValue;
+			return "";
 		}
 		#endregion
 		#region 3DConnexion
